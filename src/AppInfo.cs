@@ -36,6 +36,10 @@ namespace FileRenamer
         /// update checks.
         /// </summary>
         public static string UpdateUrl { get { return Environment.GetEnvironmentVariable("IZ_UPDATE_URL") ?? VersionUrl; } }
+        /// <summary>
+        /// The IZ_REPORT_URL environment variable, when set, overrides the error report address.
+        /// </summary>
+        public static string ReportUrl { get { return Environment.GetEnvironmentVariable("IZ_REPORT_URL") ?? ReportUrlDefault; } }
         public static string ExePath { get { return Assembly.GetExecutingAssembly().Location; } }
 
         public static Icon AppIcon

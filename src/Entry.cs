@@ -5,6 +5,9 @@ using System.Windows.Forms;
 
 namespace FileRenamer
 {
+    // 줄 상태: 그대로 · 바뀜 · 직접 고침 · 뺌 · 겹침 · 쓸 수 없음
+    internal enum RowState { Unchanged, Changed, Edited, Off, Conflict, Invalid }
+
     // ---------- 목록의 한 줄 ----------
     internal class Entry
     {

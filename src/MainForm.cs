@@ -270,7 +270,7 @@ namespace FileRenamer
 
         Control BuildRules()
         {
-            var tbl = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoSize = true,
+            var tbl = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 2, AutoSize = true,
                                              Margin = new Padding(0) };
             tbl.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 104));
             tbl.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));

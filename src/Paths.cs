@@ -13,6 +13,7 @@ namespace FileRenamer {
         /// unchanged.
         /// </summary>
         public static string ToLong(string p) {
+            if (System.IO.Path.DirectorySeparatorChar != '\\') return p;   // 윈도우가 아니면(Mono) 그대로
             if (p.StartsWith("\\\\?\\", StringComparison.Ordinal)) return p;
             if (p.StartsWith("\\\\", StringComparison.Ordinal)) return "\\\\?\\UNC\\" + p.Substring(2);
             return "\\\\?\\" + p;

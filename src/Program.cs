@@ -74,7 +74,7 @@ namespace FileRenamer {
                         case "sub": sub = val == "1"; break;
                         case "add": case "addself": {
                             // "add" collects files only, while "addself" also includes folders.
-                            var got = doc.Collect(new[] { val }, key == "add" ? Dialogs.FolderChoice.Files : Dialogs.FolderChoice.Both, sub, CancellationToken.None);
+                            var got = doc.Collect(new[] { val }, key == "add" ? Dialogs.FolderChoice.Files : Dialogs.FolderChoice.Itself, sub, CancellationToken.None);
                             doc.Append(got.Item1);
                             o.AppendLine("ADD " + key + " found=" + got.Item1.Count + " skipped=" + got.Item2.Count + " total=" + doc.Items.Count);
                             foreach (string s in got.Item2) o.AppendLine("ADDSKIP\t" + s.Replace("\n", " | "));

@@ -39,7 +39,7 @@ namespace FileRenamer
 
         private static int Depth(string p)
         {
-            return p.TrimEnd('\\').Count(c => c == '\\');
+            return p.TrimEnd(Path.DirectorySeparatorChar).Count(c => c == Path.DirectorySeparatorChar);
         }
 
         // ⑤ 적용 — 실패를 남기고 조용히 넘긴다
@@ -65,7 +65,7 @@ namespace FileRenamer
             var batches = new List<List<Moved>>();
             var files = jobs.Where(j => !j.IsDir).ToList();
             if (files.Count > 0) batches.Add(files);
-            // Folders are grouped by backslash count of their old path, deepest first, so a child
+            // Folders are grouped by separator count of their old path, deepest first, so a child
             // folder is renamed while its parent path still exists.
             foreach (var g in jobs.Where(j => j.IsDir).GroupBy(j => Depth(j.From)).OrderByDescending(g => g.Key))
                 batches.Add(g.ToList());
@@ -240,11 +240,12 @@ namespace FileRenamer
         // 폴더를 옮긴 다음: 그 아래 파일·폴더 경로를 새 위치로 — 파일 목록만 갈면 예전 경로가 남아 못 바꾼다
         public static void Repath(IEnumerable<Entry> list, string fromDir, string toDir)
         {
-            // The trailing backslash keeps a folder like C:\a from matching the sibling C:\ab.
-            var from = fromDir.TrimEnd('\\') + "\\";
+            // The trailing separator keeps a folder like C:\a from matching the sibling C:\ab.
+            var sep = Path.DirectorySeparatorChar;
+            var from = fromDir.TrimEnd(sep) + sep;
             foreach (var x in list)
                 if (x.Path.StartsWith(from, StringComparison.OrdinalIgnoreCase))
-                    x.Moved(toDir.TrimEnd('\\') + "\\" + x.Path.Substring(from.Length));
+                    x.Moved(toDir.TrimEnd(sep) + sep + x.Path.Substring(from.Length));
         }
     }
 }

@@ -6,6 +6,9 @@ using System.Windows.Forms;
 
 namespace FileRenamer
 {
+    // 규칙 번호 — RuleSet.Names 순서
+    internal enum RuleId { Replace, Cut, Pad, Number, Affix, Date, Case }
+
     // ---------- 규칙 묶음 (7종) ----------
     internal class RuleSet
     {
