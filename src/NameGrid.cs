@@ -22,7 +22,8 @@ namespace FileRenamer
 		public event Action Toggled;
 		public event Action<string> Hint;
 
-		const int WM_KEYDOWN = 0x100, WM_CHAR = 0x0102, WM_IME_STARTCOMPOSITION = 269;
+		static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+		const int WM_KEYDOWN = 0x100, WM_KEYUP = 0x101, WM_CHAR = 0x0102, WM_IME_STARTCOMPOSITION = 269;
 		[DllImport("user32.dll")]
 		static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, IntPtr l); // EM_SETMARGINS = 211
 
@@ -266,6 +267,9 @@ namespace FileRenamer
 
 		protected override bool ProcessKeyEventArgs(ref Message m)
 		{
+			// Mono also starts an edit when a key is let go (Ctrl+D with Ctrl released first); as on
+			// Windows, only a key press may start one.
+			if (OnMono && m.Msg == WM_KEYUP && !IsCurrentCellInEditMode) return false;
 			// Any plain key or typed character outside edit mode first moves to the new-name cell,
 			// so typing starts editing there. Ctrl and Alt shortcuts are left alone so copy, paste
 			// and the like still act on the selection.
@@ -290,6 +294,8 @@ namespace FileRenamer
 			// Only the new-name column of a real row can be edited; every other edit start is
 			// cancelled.
 			if (e.ColumnIndex != ColNew || At(e.RowIndex) == null) { e.Cancel = true; return; }
+			// Mono starts an edit on Ctrl+letter too; those keys stay shortcuts (Ctrl+Z, D, C, V).
+			if (OnMono && (ModifierKeys & Keys.Control) != 0) { e.Cancel = true; return; }
 			editingRow = e.RowIndex;
 			InvalidateRow(e.RowIndex);
 			base.OnCellBeginEdit(e);
@@ -313,7 +319,7 @@ namespace FileRenamer
 			// The edit box shows only the stem; the extension is drawn by the label beside it, so
 			// typing never touches the extension.
 			tb.Text = it.NewStem ?? it.Stem; // 확장자는 칸 밖, 여기엔 글자만
-			if (extLabel == null)
+			if (extLabel == null || extLabel.IsDisposed) // Mono는 편집 칸을 닫을 때 그 안의 라벨까지 버린다
 				extLabel = new Label { AutoSize = true, ForeColor = Grey, BackColor = Color.White,
 					Dock = DockStyle.Right, Font = Ui.Font, Padding = new Padding(0, 0, 2, 0), Cursor = Cursors.IBeam };
 			string ext = it.IsDir ? "" : (Doc.Rules.ExtLower ? it.Ext.ToLowerInvariant() : it.Ext);
