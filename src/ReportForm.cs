@@ -44,6 +44,7 @@ namespace FileRenamer
             btnSend.Click += (s, e) => Send();
             btnClose = Ui.Btn("닫기", 88, 32);
             btnClose.DialogResult = DialogResult.Cancel;
+            btnClose.Click += (s, e) => Close();   // --report-ui처럼 모달이 아닐 때도 닫기·Esc로 닫힌다
             btnClose.Margin = new Padding(6, 0, 0, 0);
             var buttons = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Anchor = AnchorStyles.Right, Margin = new Padding(0, 8, 0, 0) };
             buttons.Controls.AddRange(new Control[] { btnSend, btnClose });

@@ -196,6 +196,12 @@ namespace FileRenamer.Tests
                 Assert.Equal((2, ""), (messages, afterEmpty));
                 string got = T.Report(srv.dir);
                 foreach (string part in new[] { "이름이 안 바뀌어요", "me@example.com", "권한 없음", "log.txt" }) Assert.Contains(part, got);
+
+                // --report-ui처럼 모달 없이 띄워도 Esc(닫기)로 닫힌다
+                var alone = new ReportForm(new Settings(), new string[0], null);
+                alone.Show();
+                typeof(Form).GetMethod("ProcessDialogKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(alone, new object[] { Keys.Escape });
+                Assert.True(alone.IsDisposed);
             }
             finally { srv.proc.Kill(); Environment.SetEnvironmentVariable("IZ_REPORT_URL", null); }
         }
