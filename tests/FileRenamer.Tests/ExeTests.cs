@@ -67,6 +67,12 @@ namespace FileRenamer.Tests
                 var p = T.Start("--demo", dir, "--edit=0|새이름");
                 Assert.True(p.WaitForExit(60000));
                 Assert.Equal(0, p.ExitCode);
+
+                // 폴더를 주고 켜면 폴더 물음이 먼저 찍히고 닫힌 뒤 창이 찍히고 닫힌다
+                Environment.SetEnvironmentVariable("IZ_SHOT", Path.Combine(shots, "folder"));
+                Assert.True(T.Start(dir).WaitForExit(60000));
+                Assert.Equal(new[] { "01_Small.png", "02_MainForm.png" },
+                             Directory.GetFiles(Path.Combine(shots, "folder")).OrderBy(x => x).Select(x => Path.GetFileName(x).Substring(16)));
             }
             finally { Environment.SetEnvironmentVariable("IZ_SHOT", null); }
             Assert.True(new FileInfo(Directory.GetFiles(shots, "*MainForm.png").Single()).Length > 1000);
