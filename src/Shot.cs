@@ -32,8 +32,8 @@ namespace FileRenamer
                 var t = new Timer { Interval = 800 };
                 t.Tick += (s2, e2) =>
                 {
-                    // 위에 다른 모달 창(폴더 물음 등)이 떠 있으면 그 창이 닫힌 뒤에 찍는다.
-                    if (Application.OpenForms.Cast<Form>().Any(x => x != f && x.Modal)) return;
+                    // 이 창 뒤에 뜬 모달 창(폴더 물음 등)이 위에 있으면 그 창이 닫힌 뒤에 찍는다.
+                    if (Application.OpenForms.Cast<Form>().SkipWhile(x => x != f).Skip(1).Any(x => x.Modal)) return;
                     t.Dispose();
                     Save(f);
                     f.Close();
