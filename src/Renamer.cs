@@ -126,7 +126,7 @@ namespace FileRenamer
             return res;
         }
 
-        private static bool Exists(string p, bool? dir)
+        public static bool Exists(string p, bool? dir)
         {
             var path = Paths.ToLong(p);
             if (dir == true) return Directory.Exists(path);
