@@ -17,7 +17,7 @@ namespace FileRenamer
         /// <summary>
         /// A second version address the update check can use when the first is unavailable.
         /// </summary>
-        public const string VersionUrlFallback = "https://talleto.example/pdftojpg/version.json";
+        public const string VersionUrlFallback = PageUrl + "version.json";
         public const string ReportUrlDefault = "https://talleto-contact.example/report";
         public const string PageUrl = "https://talleto.example/apps/renamer/";
         public const string HowtoUrl = "https://talleto.example/apps/renamer/#howto";

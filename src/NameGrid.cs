@@ -433,13 +433,13 @@ namespace FileRenamer
 				// A single row copies from the row above it; the first row has none, so nothing
 				// happens.
 				if (i == 0) return;
-				Doc.SetEdits(new[] { (At(i), At(i - 1).NewStem) });
+				Doc.SetEdits(new[] { (At(i), At(i - 1).NewStem ?? At(i - 1).Stem) });
 			}
 			else
 			{
 				// With several rows, the first selected row's stem is copied into all the rest,
 				// e.g. rows 3, 5 and 6 all get row 3's stem.
-				string src = At(idx[0]).NewStem;
+				string src = At(idx[0]).NewStem ?? At(idx[0]).Stem;
 				Doc.SetEdits(idx.Skip(1).Select(i => (At(i), src)));
 			}
 			Hint?.Invoke("위 칸 복사(Ctrl+D)");
@@ -450,7 +450,7 @@ namespace FileRenamer
 			var idx = SelectedRowIndexes();
 			if (idx.Count == 0) return;
 			// Clipboard access can throw if another program holds it; failure is silently ignored.
-			try { Clipboard.SetText(string.Join("\r\n", idx.Select(i => At(i).NewName))); Hint?.Invoke($"바뀔 이름 {idx.Count}개 복사"); }
+			try { Clipboard.SetText(string.Join("\r\n", idx.Select(i => At(i).NewName ?? At(i).Name))); Hint?.Invoke($"바뀔 이름 {idx.Count}개 복사"); }
 			catch { }
 		}
 

@@ -35,7 +35,7 @@ namespace FileRenamer {
                     foreach (string e in args.Where(x => x.StartsWith("--edit=")))
                     {
                         string[] parts = e.Substring(7).Split('|');
-                        int idx; if (int.TryParse(parts[0], out idx) && idx < d.Items.Count)
+                        int idx; if (int.TryParse(parts[0], out idx) && idx >= 0 && idx < d.Items.Count)
                             d.SetEdits(new[] { new ValueTuple<Entry, string>(d.Items[idx], parts.Length > 1 ? parts[1] : "") });
                     }
                 });

@@ -146,9 +146,12 @@ namespace FileRenamer
                 ShowInTaskbar = false; StartPosition = FormStartPosition.CenterParent;
                 AutoSize = true; AutoSizeMode = AutoSizeMode.GrowAndShrink;
                 Root = new TableLayoutPanel { ColumnCount = 1, AutoSize = true, Padding = new Padding(16, 14, 16, 12), Dock = DockStyle.Fill };
+                // 라벨은 받은 글꼴을 버리지 않으므로 창이 버려질 때 함께 버린다.
+                var headFont = new Font("맑은 고딕", 10.5f * Ui.Scale, FontStyle.Bold);
+                Disposed += (s, e) => headFont.Dispose();
                 Root.Controls.Add(new Label
                 {
-                    Text = head, AutoSize = true, Font = new Font("맑은 고딕", 10.5f * Ui.Scale, FontStyle.Bold),
+                    Text = head, AutoSize = true, Font = headFont,
                     ForeColor = headColor ?? Color.FromArgb(25, 25, 25), Margin = new Padding(0, 0, 0, 6),
                     MaximumSize = new Size(S(440), 0)
                 });
