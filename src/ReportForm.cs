@@ -27,7 +27,10 @@ namespace FileRenamer
             info = Report.Info(settings, fails, folder);
 
             var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(16, 14, 16, 12) };
-            root.Controls.Add(new Label { Text = "어떤 문제가 있었는지 알려 주세요", AutoSize = true, Font = new Font(Ui.Font.FontFamily, 10.5f, FontStyle.Bold),
+            // 라벨은 받은 글꼴을 버리지 않으므로 창이 버려질 때 함께 버린다.
+            var headFont = new Font(Ui.Font.FontFamily, 10.5f, FontStyle.Bold);
+            Disposed += (s, e) => headFont.Dispose();
+            root.Controls.Add(new Label { Text = "어떤 문제가 있었는지 알려 주세요", AutoSize = true, Font = headFont,
                                           Margin = new Padding(0, 0, 0, 6) });
             txtBody = new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical, Height = 130, Dock = DockStyle.Fill, AcceptsReturn = true };
             txtMail = new TextBox { Dock = DockStyle.Fill };
