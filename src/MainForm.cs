@@ -258,8 +258,8 @@ namespace FileRenamer
         readonly CheckBox[] ruleChk = new CheckBox[7];
         readonly Control[] ruleBody = new Control[7];
         TableLayoutPanel pairTable;
-        readonly TextBox[] pairFind = new TextBox[5], pairTo = new TextBox[5];
-        readonly Control[] pairRow = new Control[5];
+        readonly TextBox[] pairFind = new TextBox[RuleSet.MaxPairs], pairTo = new TextBox[RuleSet.MaxPairs];
+        readonly Control[] pairRow = new Control[RuleSet.MaxPairs];
         Button btnAddPair;
         CheckBox chkMatchCase;
         CheckBox chkBrackets, chkTrim, chkExt;
@@ -424,8 +424,8 @@ namespace FileRenamer
 
         void CreatePairs()
         {
-            pairTable.RowCount = 5;
-            for (int i = 0; i < 5; i++)
+            pairTable.RowCount = RuleSet.MaxPairs;
+            for (int i = 0; i < RuleSet.MaxPairs; i++)
             {
                 int idx = i;
                 var row = Flow();
@@ -444,7 +444,7 @@ namespace FileRenamer
                     btnAddPair.Margin = new Padding(0, 1, 10, 1);
                     btnAddPair.Click += (s, e) =>
                     {
-                        if (rules.Pairs.Count < 5)
+                        if (rules.Pairs.Count < RuleSet.MaxPairs)
                         {
                             rules.Pairs.Add(new[] { "", "" });
                             ShowPairs();
@@ -480,14 +480,14 @@ namespace FileRenamer
             bool keep = loading;
             loading = true;
             pairTable.SuspendLayout();
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < RuleSet.MaxPairs; i++)
             {
                 bool on = i < rules.Pairs.Count;
                 pairRow[i].Visible = on;
                 pairFind[i].Text = on ? rules.Pairs[i][0] : "";
                 pairTo[i].Text = on ? rules.Pairs[i][1] : "";
             }
-            btnAddPair.Enabled = rules.Pairs.Count < 5;
+            btnAddPair.Enabled = rules.Pairs.Count < RuleSet.MaxPairs;
             chkMatchCase.Checked = rules.MatchCase;
             pairTable.ResumeLayout(true);
             loading = keep;

@@ -12,7 +12,7 @@ namespace FileRenamer
 		public const int ColChk = 0, ColNum = 1, ColOld = 2, ColNew = 3, ColState = 4;
 
 		static readonly Color Blue = Color.FromArgb(31, 78, 154);
-		static readonly Color Green = Color.FromArgb(29, 122, 51);
+		static readonly Color Green = AppInfo.Ok;
 		static readonly Color Red = Color.FromArgb(200, 40, 30);
 		static readonly Color EditBlue = Color.FromArgb(20, 50, 120);
 		static readonly Color Grey = Color.FromArgb(130, 130, 130);

@@ -131,7 +131,7 @@ namespace FileRenamer
         public string Summary()
         {
             var on = new List<string>();
-            for (int i = 0; i < 7; i++) if (On[i]) on.Add(Names[i]);
+            for (int i = 0; i < On.Length; i++) if (On[i]) on.Add(Names[i]);
             return (on.Count == 0 ? "켠 규칙 없음" : string.Join("·", on) + " 켬")
                    + (ExtLower ? " · 확장자 소문자" : "");
         }
