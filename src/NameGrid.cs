@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -102,7 +103,7 @@ namespace FileRenamer
 			Invalidate();
 		}
 
-		public System.Collections.Generic.List<int> SelectedRowIndexes()
+		public List<int> SelectedRowIndexes()
 		{
 			var a = SelectedRows.Cast<DataGridViewRow>().Select(r => r.Index).Where(i => i >= 0).ToList();
 			// With no selected rows the current row is used, so key commands still act on
@@ -112,7 +113,7 @@ namespace FileRenamer
 			return a;
 		}
 
-		public void SelectRows(System.Collections.Generic.IEnumerable<int> rows)
+		public void SelectRows(IEnumerable<int> rows)
 		{
 			var a = rows.ToList();
 			if (a.Count == 0) return;
@@ -234,7 +235,7 @@ namespace FileRenamer
 				var sel = SelectedRowIndexes();
 				// Clicking a box inside a multi-row selection toggles all selected rows to the
 				// opposite of the clicked row; outside it, only that row changes.
-				var idx = sel.Contains(e.RowIndex) && sel.Count > 1 ? sel : new System.Collections.Generic.List<int> { e.RowIndex };
+				var idx = sel.Contains(e.RowIndex) && sel.Count > 1 ? sel : new List<int> { e.RowIndex };
 				Doc.SetChecked(idx.Select(At).Where(x => x != null), on);
 				Toggled?.Invoke();
 			}
@@ -463,7 +464,7 @@ namespace FileRenamer
 			while (lines.Count > 0 && lines[lines.Count - 1].Length == 0) lines.RemoveAt(lines.Count - 1);
 			if (lines.Count == 0) return;
 			var idx = SelectedRowIndexes();
-			var plan = new System.Collections.Generic.List<(Entry, string)>();
+			var plan = new List<(Entry, string)>();
 			// One line with several rows selected fills every selected row; otherwise lines go
 			// down one per row from the current row, stopping at the last row.
 			if (lines.Count == 1 && idx.Count > 1)

@@ -36,7 +36,7 @@ namespace FileRenamer {
                     {
                         string[] parts = e.Substring(7).Split('|');
                         int idx; if (int.TryParse(parts[0], out idx) && idx >= 0 && idx < d.Items.Count)
-                            d.SetEdits(new[] { new ValueTuple<Entry, string>(d.Items[idx], parts.Length > 1 ? parts[1] : "") });
+                            d.SetEdits(new[] { (d.Items[idx], parts.Length > 1 ? parts[1] : "") });
                     }
                 });
                 Application.Run(demo);
@@ -99,7 +99,7 @@ namespace FileRenamer {
                         case "edit": {
                             Prep(doc);
                             string[] p = val.Split('|');
-                            doc.SetEdits(new[] { new ValueTuple<Entry, string>(doc.Items[int.Parse(p[0])], p.Length > 1 ? p[1] : "") });
+                            doc.SetEdits(new[] { (doc.Items[int.Parse(p[0])], p.Length > 1 ? p[1] : "") });
                             break;
                         }
                         case "revert": Prep(doc); doc.Revert(new[] { doc.Items[int.Parse(val)] }); break;
