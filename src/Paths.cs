@@ -56,7 +56,7 @@ namespace FileRenamer {
         /// </summary>
         public static int CompareName(string a, string b) { return StrCmpLogicalW(a ?? "", b ?? ""); }
 
-        static string Sf(Environment.SpecialFolder f) {
+        static string SpecialFolderPath(Environment.SpecialFolder f) {
             // Returns null when the folder is not defined on this machine. Callers must treat null
             // as "no such folder".
             try { string s = Environment.GetFolderPath(f); return string.IsNullOrEmpty(s) ? null : Clean(s); }
@@ -87,8 +87,8 @@ namespace FileRenamer {
         public static string Blocked(string path) {
             string p; try { p = Clean(path); } catch { return "경로가 올바르지 않습니다."; }
             foreach (Environment.SpecialFolder f in SystemDirs)
-                if (Under(p, Sf(f))) return "윈도우·프로그램 폴더 안은 이름을 바꿀 수 없습니다.";
-            string home = Sf(Environment.SpecialFolder.UserProfile);
+                if (Under(p, SpecialFolderPath(f))) return "윈도우·프로그램 폴더 안은 이름을 바꿀 수 없습니다.";
+            string home = SpecialFolderPath(Environment.SpecialFolder.UserProfile);
             if (home != null) {
                 if (Under(p, System.IO.Path.Combine(home, "AppData"))) return "윈도우·프로그램 폴더 안은 이름을 바꿀 수 없습니다.";
                 if (p.Equals(home, StringComparison.OrdinalIgnoreCase)) return "사용자 폴더 맨 위는 이름을 바꿀 수 없습니다.";
@@ -100,7 +100,7 @@ namespace FileRenamer {
                 // Only the known folders themselves are refused. Items inside Documents, Desktop
                 // and similar folders stay allowed.
                 foreach (Environment.SpecialFolder f in UserDirs)
-                    if (p.Equals(Sf(f), StringComparison.OrdinalIgnoreCase)) return "윈도우 기본 폴더는 이름을 바꿀 수 없습니다.";
+                    if (p.Equals(SpecialFolderPath(f), StringComparison.OrdinalIgnoreCase)) return "윈도우 기본 폴더는 이름을 바꿀 수 없습니다.";
                 // Downloads has no Environment.SpecialFolder value, so it is built from the
                 // profile path instead.
                 if (p.Equals(System.IO.Path.Combine(home, "Downloads"), StringComparison.OrdinalIgnoreCase))
@@ -123,12 +123,12 @@ namespace FileRenamer {
             // This test depends on the wording of the message text returned by Blocked, so both
             // must change together.
             if (b != null && b.StartsWith("윈도우·프로그램")) return b + "\n" + f;
-            string home = Sf(Environment.SpecialFolder.UserProfile);
+            string home = SpecialFolderPath(Environment.SpecialFolder.UserProfile);
             if (home != null && f.Equals(home, StringComparison.OrdinalIgnoreCase))
                 return "사용자 폴더 맨 위는 고를 수 없습니다. 그 안의 폴더(문서, 바탕 화면 등)를 고르세요.\n" + f;
             // Only the drive Windows is installed on is refused at its root. "C:\" is assumed when
             // the Windows folder is unknown.
-            string root = System.IO.Path.GetPathRoot(Sf(Environment.SpecialFolder.Windows) ?? "C:\\");
+            string root = System.IO.Path.GetPathRoot(SpecialFolderPath(Environment.SpecialFolder.Windows) ?? "C:\\");
             if (f.Equals(root, StringComparison.OrdinalIgnoreCase))
                 return "윈도우가 설치된 " + root + " 맨 위는 고를 수 없습니다. 그 안의 폴더를 고르세요.";
             return null;
