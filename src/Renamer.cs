@@ -42,7 +42,7 @@ namespace FileRenamer
             return p.TrimEnd(Path.DirectorySeparatorChar).Count(c => c == Path.DirectorySeparatorChar);
         }
 
-        // ⑤ 적용 — 실패를 남기고 조용히 넘긴다
+        // 적용 — 실패를 남기고 조용히 넘긴다
         public static ApplyResult Apply(IList<Entry> items, IProgress<int> prog, CancellationToken ct)
         {
             var jobs = items.Select(e => new Moved
@@ -213,7 +213,7 @@ namespace FileRenamer
             catch { return null; }
         }
 
-        // ⑥ 되돌리기 — 바꾼 순서를 거꾸로 밟아 간다
+        // 되돌리기 — 바꾼 순서를 거꾸로 밟아 간다
         public static ApplyResult Undo(IProgress<int> prog, CancellationToken ct)
         {
             var li = Last();
